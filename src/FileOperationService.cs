@@ -11,10 +11,6 @@ using SP = Microsoft.SharePoint.Client;
 
 using Microsoft.SharePoint.Client;
 
-using Microsoft.SharePoint.Client.WebParts;
-
-using Microsoft.SharePoint.Administration;
-
 namespace SELVILIN.SharePoint2010.DocumentService
 {
     public class FileOperationService
