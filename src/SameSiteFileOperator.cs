@@ -147,8 +147,7 @@ namespace SELVILIN.SharePoint2010.DocumentService {
             _clientContext.ExecuteQuery();
             foreach (File item in fileCol)
             {
-                // Files are copied, not moved, so the source folder still holds them afterwards.
-                if (CopyFile(item.ServerRelativeUrl, destination + "/" + folderName + "/" + item.Name) == false)
+                if (MoveFile(item.ServerRelativeUrl, destination + "/" + folderName + "/" + item.Name) == false)
                     return false;
             }
 
@@ -160,10 +159,11 @@ namespace SELVILIN.SharePoint2010.DocumentService {
             {
                 MoveFolder(item.ServerRelativeUrl, destination + "/" + folderName);
             }
-            // Both collections are reloaded so the counts reflect what the nested moves left
-            // behind.
+            // Both collections are reloaded, which takes effect at the next query, so the counts
+            // reflect what the nested moves left behind.
             folderCol.RefreshLoad();
             fileCol.RefreshLoad();
+            _clientContext.ExecuteQuery();
 
             // The source folder is deleted only when it holds no files and no subfolders.
             if(fileCol.Count==0&&folderCol.Count==0)
