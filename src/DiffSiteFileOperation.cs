@@ -108,11 +108,11 @@ namespace SELVILIN.SharePoint2010.DocumentService
                             uploadFile = myLibrary.Files.Add(exFileInfo.ServerRelativePath + "/" + exFileInfo.Name, newFile.Content, Props, true);
                         }
                     }
-                    // A file left checked out after the add is checked in as a major version with
-                    // an empty comment.
+                    // A file left checked out after the add is checked in as a major or minor
+                    // version, as IsMajorVersion says, with an empty comment.
                     if (uploadFile.CheckOutType != SPFile.SPCheckOutType.None)
                     {
-                        uploadFile.CheckIn("", SPCheckinType.MajorCheckIn);
+                        uploadFile.CheckIn("", exFileInfo.IsMajorVersion ? SPCheckinType.MajorCheckIn : SPCheckinType.MinorCheckIn);
                     }
                     web.AllowUnsafeUpdates = false;
                 }

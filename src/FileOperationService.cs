@@ -105,9 +105,11 @@ namespace SELVILIN.SharePoint2010.DocumentService
         /// <param name="targetUrl"></param>
         private void CopyWithoutVersion(SPFile spFile, string targetWeb, string targetUrl)
         {
-            // Plain copy of the current content only, with no history and no document ID.
+            // Plain copy of the current content only, as a major version, with no history and no
+            // document ID.
             DiffSiteFileOperation diffSiteFileOperation = new DiffSiteFileOperation(targetWeb);
             ExFileInformation file = new ExFileInformation();
+            file.IsMajorVersion = true;
             file.ServerRelativePath = targetUrl;
             file.Name = spFile.Name;
             file.Content = spFile.OpenBinary();
