@@ -14,7 +14,7 @@ namespace Microsoft.SharePoint.Client
     [Flags]
     public enum MoveOperations { None = 0, Overwrite = 1 }
 
-    public class ClientContext : IDisposable
+    public class ClientContext
     {
         private readonly List<Action> pending = new List<Action>();
 
@@ -44,8 +44,6 @@ namespace Microsoft.SharePoint.Client
             foreach (Action request in requests)
                 request();
         }
-
-        public void Dispose() { }
     }
 
     public abstract class ClientObject

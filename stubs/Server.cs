@@ -11,7 +11,7 @@ namespace Microsoft.SharePoint
 {
     public enum SPBasePermissions { Open, AddListItems, DeleteListItems }
     public enum SPBaseType { GenericList, DocumentLibrary }
-    public enum SPCheckinType { MinorCheckIn, MajorCheckIn, OverwriteCheckIn }
+    public enum SPCheckinType { MinorCheckIn, MajorCheckIn }
     public enum SPFileSystemObjectType { File, Folder }
     public enum SPFileLevel { Published = 1, Draft = 2, Checkout = 255 }
 
@@ -330,7 +330,7 @@ namespace Microsoft.SharePoint
 
     public class SPFile
     {
-        public enum SPCheckOutType { Online, Offline, None }
+        public enum SPCheckOutType { Online, None }
 
         internal byte[] Content;
         internal byte[] CheckedInContent;
