@@ -431,13 +431,14 @@ namespace Microsoft.SharePoint
         internal void MoveTo(string newUrl, bool overwrite)
         {
             string path = Farm.ServerRelative(newUrl, "/");
-            SPFolder target = Farm.Current.FindWeb(path).GetFolder(path.Substring(0, path.LastIndexOf('/')));
-            SPFile existing = target.Files.Find(f => Farm.Same(f.Name, path.Substring(path.LastIndexOf('/') + 1)));
-            if (existing != null && !overwrite)
+            SPWeb web = Farm.Current.FindWeb(path);
+            SPFolder target = web.GetFolder(path.Substring(0, path.LastIndexOf('/')));
+            SPFile existing = web.GetFile(path);
+            if (existing.Exists && !overwrite)
                 throw new IOException("A file with the name " + newUrl + " already exists.");
             target.DocumentLibrary.Demand(SPBasePermissions.AddListItems);
             ParentFolder.List.Demand(SPBasePermissions.DeleteListItems);
-            if (existing != null)
+            if (existing.Exists)
                 target.Files.Remove(existing);
             ParentFolder.Files.Remove(this);
             if (target.List != ParentFolder.List)
