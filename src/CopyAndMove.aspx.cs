@@ -175,7 +175,7 @@ namespace SELVILIN.SharePoint2010.DocumentService
                     }
                 }
 
-                lblPath.Text = lblPath.Text.Trim().Substring(0, lblPath.Text.Trim().LastIndexOf("/"));
+                lblPath.Text = lblPath.Text.Trim().Substring(0, Math.Max(lblPath.Text.Trim().LastIndexOf("/"), 0));
                 //special page
                 if (lblPath.Text.Trim() == "/")
                     lblPath.Text = "";
@@ -790,7 +790,8 @@ namespace SELVILIN.SharePoint2010.DocumentService
 
         private bool IsSameSiteCollection()
         {
-            using (SPSite srcSite = SPContext.Current.Web.Site)
+            // The context's site belongs to the request and is not disposed here.
+            SPSite srcSite = SPContext.Current.Web.Site;
             {
                 using (SPSite destSite = new SPSite(txtUrl.Text.Trim()))
                 {

@@ -182,7 +182,7 @@ namespace SELVILIN.SharePoint2010.DocumentService
                             file.Content = tmpVersion.OpenBinary();
                             file.IsMajorVersion = this.SetVersion(int.Parse(ID_Converter));
                             //get document id
-                            file.SELVILINDocumentID = spFile.Properties["_dlc_DocId"].ToString();
+                            file.SELVILINDocumentID = Convert.ToString(spFile.Properties["_dlc_DocId"]);
                             if(keepDocumentID)
                             {
                                 file.KeepDocumnetID = true;
@@ -211,7 +211,7 @@ namespace SELVILIN.SharePoint2010.DocumentService
             }
             if(keepDocumentID)
             {
-                file.SELVILINDocumentID = spFile.Properties["_dlc_DocId"].ToString();
+                file.SELVILINDocumentID = Convert.ToString(spFile.Properties["_dlc_DocId"]);
                 file.KeepDocumnetID = true;
             }            
             diffSiteFileOperation.CopyFile(file);
@@ -319,18 +319,16 @@ namespace SELVILIN.SharePoint2010.DocumentService
 
         public void DeleteSingleItem(Guid listID, int itemID)
         {
-            // Disposes SPContext.Current.Site when the block ends, which is the context-owned
-            // object.
-            using (SPSite site = SPContext.Current.Site)
+            // The context's site belongs to the request and is not disposed here.
+            SPSite site = SPContext.Current.Site;
             {
                 try
                 {
                     SPWeb web = site.OpenWeb();
                     web.AllowUnsafeUpdates = true;
                     SPListItem item = web.Lists[listID].GetItemById(itemID);
-                    // item.File is dereferenced before the null check on item, and a folder item
-                    // has a null File, so both cases throw and surface as "Delete item error".
-                    SPFolder folder = item.File.ParentFolder;
+                    // A folder item has no File, so its parent is taken from its Folder.
+                    SPFolder folder = item.File != null ? item.File.ParentFolder : item.Folder.ParentFolder;
                     if (item != null) item.Delete();
                     // Deletes the parent folder only once it is empty and is not the library root,
                     // where the root's parent has no document library.

@@ -46,7 +46,7 @@ namespace SELVILIN.SharePoint2010.DocumentService {
             // is set.
             fromfile.CopyTo(destination, true);
             try { _clientContext.ExecuteQuery(); }
-            catch { }
+            catch { return false; }
             return true;
 
         }
@@ -121,7 +121,7 @@ namespace SELVILIN.SharePoint2010.DocumentService {
             File fromfile = _clientContext.Web.GetFileByServerRelativeUrl(source);
             fromfile.MoveTo(destination, MoveOperations.Overwrite);
             try { _clientContext.ExecuteQuery(); }
-            catch { }
+            catch { return false; }
             return true;
             
         }

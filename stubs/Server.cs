@@ -15,7 +15,7 @@ namespace Microsoft.SharePoint
     public enum SPFileSystemObjectType { File, Folder }
     public enum SPFileLevel { Published = 1, Draft = 2, Checkout = 255 }
 
-    /// <summary>The site collection and web of the current request.</summary>
+    /// <summary>The site collection and web of the current request, one for the whole request.</summary>
     public class SPContext
     {
         private SPContext(SPSite site)
@@ -26,7 +26,12 @@ namespace Microsoft.SharePoint
 
         public static SPContext Current
         {
-            get { return new SPContext(new SPSite(HttpContext.Current.Request.Url.GetLeftPart(UriPartial.Path))); }
+            get
+            {
+                if (HttpContext.Current.Items["SPContext"] == null)
+                    HttpContext.Current.Items["SPContext"] = new SPContext(new SPSite(HttpContext.Current.Request.Url.GetLeftPart(UriPartial.Path)));
+                return (SPContext)HttpContext.Current.Items["SPContext"];
+            }
         }
 
         public SPSite Site { get; private set; }
@@ -38,6 +43,7 @@ namespace Microsoft.SharePoint
     {
         private readonly SPWeb web;
         private readonly string authority;
+        internal bool closed;
 
         public SPSite(string requestUrl)
         {
@@ -57,7 +63,11 @@ namespace Microsoft.SharePoint
             return web.OpenedFrom(this);
         }
 
-        public void Dispose() { }
+        /// <summary>Closes the site and the webs opened from it.</summary>
+        public void Dispose()
+        {
+            closed = true;
+        }
     }
 
     public class SPWeb : IDisposable
@@ -65,8 +75,14 @@ namespace Microsoft.SharePoint
         internal string ServerRelativeUrl;
         internal SPFolder RootFolder;
         internal string[] Denied;
+        private SPListCollection lists;
 
-        public SPListCollection Lists { get; internal set; }
+        public SPListCollection Lists
+        {
+            get { return Site != null && Site.closed ? throw new ObjectDisposedException("SPWeb", "The web was closed with its site.") : lists; }
+            internal set { lists = value; }
+        }
+
         public SPSite Site { get; private set; }
         public string Url { get { return Site.Url; } }
         public bool AllowUnsafeUpdates { get; set; }

@@ -50,6 +50,18 @@ namespace SELVILIN.SharePoint2010.DocumentService.Tests
             Assert.Equal(docId, Property(Find(farm, site, list, "report.docx"), "_dlc_DocId"));
         }
 
+        [Theory]
+        [InlineData("/", "/Documents", "Documents", true)]
+        [InlineData("/sites/records", "/sites/records/Records", "Records", false)]
+        public void Move_OfFileWithoutDocumentId_ReplaysItsHistory(string site, string folder, string list, bool sameSiteCollection)
+        {
+            SPContext.Current.Web.Lists[new Guid(SharedDocuments)].GetItemById(5).File.Properties.Remove("_dlc_DocId");
+
+            service.CopySingleFile(new Guid(SharedDocuments), 5, "http://127.0.0.1" + site, folder, true, sameSiteCollection);
+
+            Assert.Equal("report 2.0", Content(Find(farm, site, list, "report.docx")));
+        }
+
         [Fact]
         public void CopyAcrossSiteCollections_ResetsVisibleLookupAndPersonFieldsToTheirDefaults()
         {
@@ -81,6 +93,7 @@ namespace SELVILIN.SharePoint2010.DocumentService.Tests
         [InlineData(3, "Projects/Drafts/outline.txt", "Projects/Drafts", false)]
         [InlineData(4, "Projects/budget.xlsx", "Projects", true)]
         [InlineData(6, "notes.txt", "", true)]
+        [InlineData(2, "Projects/Drafts", "Projects", true)]
         public void DeleteSingleItem_RemovesParentFolderOnceEmptyButNotTheLibraryRoot(int id, string file, string folder, bool folderStays)
         {
             service.DeleteSingleItem(new Guid(SharedDocuments), id);

@@ -77,6 +77,9 @@ namespace SELVILIN.SharePoint2010.DocumentService.Tests
             dialog.Up();
             Assert.Equal(new[] { "Archive", "Projects" }, dialog.Column("gridFolder", 2));
             Assert.Equal("/Shared Documents", dialog.Path);
+
+            dialog.Up().Up();
+            Assert.Equal("", dialog.Path);
         }
 
         [Theory]

@@ -65,6 +65,16 @@ namespace SELVILIN.SharePoint2010.DocumentService.Tests
             Assert.Null(Find(farm, "/", "Shared Documents", "Projects"));
         }
 
+        [Fact]
+        public void CopyOrMoveFile_ThatTheServerRefuses_ReturnsFalseAndKeepsSource()
+        {
+            Assert.False(Operator(OverwriteOptions.Overwrite, true).CopyFile("/Shared Documents/notes.txt", "/Policies/notes.txt"));
+            Assert.False(Operator(OverwriteOptions.Overwrite, true).MoveFile("/Shared Documents/notes.txt", "/Policies/notes.txt"));
+
+            Assert.Null(Find(farm, "/", "Policies", "notes.txt"));
+            Assert.NotNull(Find(farm, "/", "Shared Documents", "notes.txt"));
+        }
+
         [Theory]
         [InlineData(false, OverwriteOptions.Skip, true, "agenda 1.0")]
         [InlineData(false, OverwriteOptions.Cancel, false, "agenda 1.0")]
