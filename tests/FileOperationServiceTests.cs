@@ -60,6 +60,7 @@ namespace SELVILIN.SharePoint2010.DocumentService.Tests
             service.CopySingleFile(new Guid(SharedDocuments), 5, "http://127.0.0.1" + site, folder, true, sameSiteCollection);
 
             Assert.Equal("report 2.0", Content(Find(farm, site, list, "report.docx")));
+            Assert.Equal(3, History(Find(farm, site, list, "report.docx")).Length);
         }
 
         [Fact]
