@@ -429,18 +429,18 @@ namespace SELVILIN.SharePoint2010.DocumentService
 
                     if (name.StartsWith("File#;"))
                     {
-                        this.WriteLog(ActionType.Start, OPerationType.Copy, FileType.File, name);
+                        this.WriteLog(ActionType.Start, OperationType.Copy, FileType.File, name);
                         m_fileOperationService.CopySingleFile(m_srcListId, itemId, m_webUrl, arg.TargetUrl, false,false);
-                        this.WriteLog(ActionType.End, OPerationType.Copy, FileType.File, name);
+                        this.WriteLog(ActionType.End, OperationType.Copy, FileType.File, name);
                     }
                     else
                     {
                         var baseName = "";
                         List<int> listFolderContent = null;
 
-                        this.WriteLog(ActionType.Start, OPerationType.Copy, FileType.Folder, name);
+                        this.WriteLog(ActionType.Start, OperationType.Copy, FileType.Folder, name);
                         baseName = m_fileOperationService.CreateFolder(m_webUrl, arg.TargetUrl, name.Substring(name.IndexOf("#;") + 2));
-                        this.WriteLog(ActionType.End, OPerationType.Copy, FileType.Folder, name);
+                        this.WriteLog(ActionType.End, OperationType.Copy, FileType.Folder, name);
 
                         baseUrl = baseName;
 
@@ -584,11 +584,11 @@ namespace SELVILIN.SharePoint2010.DocumentService
 
                 if (name.StartsWith("File#;"))
                 {
-                    this.WriteLog(ActionType.Start, OPerationType.Move, FileType.File, name);
+                    this.WriteLog(ActionType.Start, OperationType.Move, FileType.File, name);
 
                     m_fileOperationService.CopySingleFile(m_srcListId, itemId, m_webUrl, arg.TargetUrl,true, isSameSiteCollection);
 
-                    this.WriteLog(ActionType.End, OPerationType.Move, FileType.File, name);
+                    this.WriteLog(ActionType.End, OperationType.Move, FileType.File, name);
 
                     m_fileOperationService.DeleteSingleItem(m_srcListId, itemId);
                 }
@@ -597,9 +597,9 @@ namespace SELVILIN.SharePoint2010.DocumentService
                     var baseName = "";
                     List<int> listFolderContent = null;
 
-                    this.WriteLog(ActionType.Start, OPerationType.Move, FileType.Folder, name);
+                    this.WriteLog(ActionType.Start, OperationType.Move, FileType.Folder, name);
                     baseName = m_fileOperationService.CreateFolder(m_webUrl, arg.TargetUrl, name.Substring(name.IndexOf("#;") + 2));
-                    this.WriteLog(ActionType.End, OPerationType.Move, FileType.Folder, name);
+                    this.WriteLog(ActionType.End, OperationType.Move, FileType.Folder, name);
 
                     baseUrl = baseName;
 
@@ -706,7 +706,7 @@ namespace SELVILIN.SharePoint2010.DocumentService
             }
         }
 
-        private void WriteLog(ActionType aType, OPerationType oType, FileType iType, string itemName)
+        private void WriteLog(ActionType aType, OperationType oType, FileType iType, string itemName)
         {
             logs = new System.Text.StringBuilder();
             itemName = System.Web.HttpUtility.HtmlEncode(itemName);
@@ -715,7 +715,7 @@ namespace SELVILIN.SharePoint2010.DocumentService
 
             if (aType == ActionType.Start && iType == FileType.File)
             {
-                if (oType == OPerationType.Move)
+                if (oType == OperationType.Move)
                 {
                     logs.Append(String.Format("<font color='red'>Start to move {0}.......</font></br>", itemName));
                 }
@@ -727,7 +727,7 @@ namespace SELVILIN.SharePoint2010.DocumentService
 
             if (aType == ActionType.Start && iType == FileType.Folder)
             {
-                if (oType == OPerationType.Move)
+                if (oType == OperationType.Move)
                 {
                     logs.Append(String.Format("<font color='red'>Start to move {0}.......</font></br>", itemName));
                 }
@@ -739,7 +739,7 @@ namespace SELVILIN.SharePoint2010.DocumentService
 
             if (aType == ActionType.End && iType == FileType.File)
             {
-                if (oType == OPerationType.Move)
+                if (oType == OperationType.Move)
                 {
                     logs.Append(String.Format("complete moving {0}.......</br>", itemName));
                 }
@@ -751,7 +751,7 @@ namespace SELVILIN.SharePoint2010.DocumentService
 
             if (aType == ActionType.End && iType == FileType.Folder)
             {
-                if (oType == OPerationType.Move)
+                if (oType == OperationType.Move)
                 {
                     logs.Append(String.Format("complete moving {0}.......</br>", itemName));
                 }
@@ -848,9 +848,9 @@ namespace SELVILIN.SharePoint2010.DocumentService
                     file = sourceList.GetItemById(itemId) != null ? sourceList.GetItemById(itemId).File : null;
                     if (file != null)
                     {
-                        this.WriteLog(ActionType.Start, OPerationType.Move, FileType.File, name);
+                        this.WriteLog(ActionType.Start, OperationType.Move, FileType.File, name);
                         file.MoveTo(destinationURL + arg.TargetUrl + "/" + file.Name);
-                        this.WriteLog(ActionType.End, OPerationType.Move, FileType.File, name);
+                        this.WriteLog(ActionType.End, OperationType.Move, FileType.File, name);
                     }
                 }
                 else
@@ -858,9 +858,9 @@ namespace SELVILIN.SharePoint2010.DocumentService
                     var baseName = "";
                     List<int> listFolderContent = null;
 
-                    this.WriteLog(ActionType.Start, OPerationType.Move, FileType.Folder, name);
+                    this.WriteLog(ActionType.Start, OperationType.Move, FileType.Folder, name);
                     baseName = m_fileOperationService.CreateFolder(m_webUrl, arg.TargetUrl, name.Substring(name.IndexOf("#;") + 2));
-                    this.WriteLog(ActionType.End, OPerationType.Move, FileType.Folder, name);
+                    this.WriteLog(ActionType.End, OperationType.Move, FileType.Folder, name);
 
                     baseUrl = baseName;
 

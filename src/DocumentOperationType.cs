@@ -42,7 +42,7 @@ namespace SELVILIN.SharePoint2010.DocumentService
     /// <summary>
     /// Copy is 1 and Move is 0.
     /// </summary>
-    enum  OPerationType
+    enum OperationType
     {
         Copy = 1,
         Move = 0
