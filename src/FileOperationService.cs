@@ -61,7 +61,7 @@ namespace SELVILIN.SharePoint2010.DocumentService
                             if (ID_Converter == versionID.ToString())
                             {
                                 byte[] content = tmpVersion.OpenBinary();
-                                this.SetVersion(int.Parse(ID_Converter));
+                                this.IsMajorVersion(int.Parse(ID_Converter));
                             }
                         }
                     }
@@ -84,13 +84,13 @@ namespace SELVILIN.SharePoint2010.DocumentService
         /// = 1024, so true; 513 gives floor(1.002) = 1 and 512 != 513, so false. The result is used
         /// as the major-version flag.
         /// </summary>
-        private bool SetVersion(int num)
+        private bool IsMajorVersion(int num)
         {
-            int intBaseQuotient = 512;
-            decimal baseQuotient = (decimal)num / (decimal)intBaseQuotient;
-            int remainder = (int)Math.Floor(baseQuotient) * 512;
+            int majorVersionStep = 512;
+            decimal baseQuotient = (decimal)num / majorVersionStep;
+            int majorVersionId = (int)Math.Floor(baseQuotient) * majorVersionStep;
 
-            if (num == remainder)
+            if (num == majorVersionId)
             {
                 return true;
             }
@@ -180,7 +180,7 @@ namespace SELVILIN.SharePoint2010.DocumentService
                             file.ServerRelativePath = targetUrl;
                             file.Name = spFile.Name;
                             file.Content = tmpVersion.OpenBinary();
-                            file.IsMajorVersion = this.SetVersion(int.Parse(ID_Converter));
+                            file.IsMajorVersion = this.IsMajorVersion(int.Parse(ID_Converter));
                             //get document id
                             file.SELVILINDocumentID = Convert.ToString(spFile.Properties["_dlc_DocId"]);
                             if(keepDocumentID)
