@@ -26,7 +26,7 @@
         <asp:TextBox ID="txtUrl" runat="server" Width="400" />
         <asp:Button ID="btnLoad" runat="server" Text="Load" OnClick="btnLoad_Click" />
         <div>
-            <asp:ImageButton ID="btnUpFolder" runat="server" ImageUrl="images/folder.png" AlternateText="Up" ToolTip="Up" Width="16" Height="16" BorderWidth="1" OnClick="btnUpFolder_Click1" />
+            <asp:ImageButton ID="btnUpFolder" runat="server" ImageUrl="images/folder.png" AlternateText="Up" ToolTip="Up" Width="16" Height="16" BorderWidth="1" OnClick="btnUpFolder_Click" />
             <asp:Label ID="lblPath" runat="server" />
         </div>
         <asp:GridView ID="gridFolder" runat="server" AutoGenerateColumns="false" ShowHeader="false" DataKeyNames="ListGuid"

@@ -127,7 +127,7 @@ namespace SELVILIN.SharePoint2010.DocumentService
             OnMoveAction(arg);
         }
 
-        protected void btnUpFolder_Click1(object sender, System.Web.UI.ImageClickEventArgs e)
+        protected void btnUpFolder_Click(object sender, System.Web.UI.ImageClickEventArgs e)
         {
             if (lblPath.Text.Trim().ToUpper() == "/SITES/" || lblPath.Text.Trim().ToUpper() == "/SITES")
             {
@@ -223,9 +223,9 @@ namespace SELVILIN.SharePoint2010.DocumentService
                     node.ListGuid = grd.DataKeys[arg].Values["ListGuid"].ToString().Trim().ToUpper().Replace("&NBSP;", "");
 
                 node.Title = row.Cells[2].Text.Trim().ToUpper().Replace("&NBSP;", "");
-                var v = row.FindControl("lblUrl") as Label;
-                if (v != null)
-                    node.Url = v.Text.Trim().ToUpper().Replace("&NBSP;", "");
+                var urlLabel = row.FindControl("lblUrl") as Label;
+                if (urlLabel != null)
+                    node.Url = urlLabel.Text.Trim().ToUpper().Replace("&NBSP;", "");
                 m_lastSelectedItem = node;
                 OpenFolder(node);
             }
@@ -678,12 +678,12 @@ namespace SELVILIN.SharePoint2010.DocumentService
                 }
                 else
                 {
-                    hasFiles(item.Folder);
+                    HasCheckOutFiles(item.Folder);
                 }
             }
         }
 
-        private void hasFiles(SPFolder f)
+        private void HasCheckOutFiles(SPFolder f)
         {
             if (f.Files.Count > 0)
             {
@@ -701,7 +701,7 @@ namespace SELVILIN.SharePoint2010.DocumentService
             {
                 foreach (SPFolder folder in f.SubFolders)
                 {
-                    hasFiles(folder);
+                    HasCheckOutFiles(folder);
                 }
             }
         }

@@ -34,13 +34,13 @@ namespace SELVILIN.SharePoint2010.DocumentService
                 {
                     site.AllowUnsafeUpdates = true;
                     web.AllowUnsafeUpdates = true;
-                    SPFolder myLibrary = web.GetFolder(exFileInfo.ServerRelativePath);
+                    SPFolder targetFolder = web.GetFolder(exFileInfo.ServerRelativePath);
                     SPFile uploadFile = null;
                     Hashtable Props = new Hashtable();
                     if (!exFileInfo.KeepDocumnetID)
                     {
 
-                        SPDocumentLibrary Library = (SPDocumentLibrary)web.Lists[myLibrary.ParentListId];
+                        SPDocumentLibrary Library = (SPDocumentLibrary)web.Lists[targetFolder.ParentListId];
                         Microsoft.SharePoint.SPFieldCollection Fields = Library.Fields;
                         foreach (SPField f in Fields)
                         {
@@ -61,7 +61,7 @@ namespace SELVILIN.SharePoint2010.DocumentService
                     // In a library that forces checkout, an existing file is checked out to the
                     // current user before being overwritten, discarding any pending checkout held
                     // by anyone.
-                    if (((SPDocumentLibrary)myLibrary.DocumentLibrary).ForceCheckout)
+                    if (((SPDocumentLibrary)targetFolder.DocumentLibrary).ForceCheckout)
                     {
 
                         uploadFile = web.GetFile(exFileInfo.ServerRelativePath + "/" + exFileInfo.Name);
@@ -85,12 +85,12 @@ namespace SELVILIN.SharePoint2010.DocumentService
                             Props["_dlc_DocId"] = exFileInfo.SELVILINDocumentID;
                             Props["_dlc_DocIdPersistId"] = "True";
                             // The last argument overwrites any file already at this URL.
-                            uploadFile = myLibrary.Files.Add(exFileInfo.ServerRelativePath + "/" + exFileInfo.Name, newFile.Content, Props, true);
+                            uploadFile = targetFolder.Files.Add(exFileInfo.ServerRelativePath + "/" + exFileInfo.Name, newFile.Content, Props, true);
                         }
                         else
                         {
 
-                            uploadFile = myLibrary.Files.Add(exFileInfo.ServerRelativePath + "/" + exFileInfo.Name, newFile.Content,Props, true);
+                            uploadFile = targetFolder.Files.Add(exFileInfo.ServerRelativePath + "/" + exFileInfo.Name, newFile.Content,Props, true);
                         }
 
                     }
@@ -101,11 +101,11 @@ namespace SELVILIN.SharePoint2010.DocumentService
                         {
                             Props["_dlc_DocId"] = exFileInfo.SELVILINDocumentID;
                             Props["_dlc_DocIdPersistId"] = "True";
-                            uploadFile = myLibrary.Files.Add(exFileInfo.ServerRelativePath + "/" + exFileInfo.Name, newFile.Content, Props, true);
+                            uploadFile = targetFolder.Files.Add(exFileInfo.ServerRelativePath + "/" + exFileInfo.Name, newFile.Content, Props, true);
                         }
                         else
                         {
-                            uploadFile = myLibrary.Files.Add(exFileInfo.ServerRelativePath + "/" + exFileInfo.Name, newFile.Content, Props, true);
+                            uploadFile = targetFolder.Files.Add(exFileInfo.ServerRelativePath + "/" + exFileInfo.Name, newFile.Content, Props, true);
                         }
                     }
                     // A file left checked out after the add is checked in as a major or minor
@@ -129,9 +129,9 @@ namespace SELVILIN.SharePoint2010.DocumentService
                     using (SPWeb web = site.OpenWeb())
                     {
                         web.AllowUnsafeUpdates = true;
-                        SPFolder myLibrary = web.GetFolder(exFileInfo.ServerRelativePath);
-                        myLibrary.SubFolders.Add(exFileInfo.Name );
-                        myLibrary.Update();
+                        SPFolder targetFolder = web.GetFolder(exFileInfo.ServerRelativePath);
+                        targetFolder.SubFolders.Add(exFileInfo.Name );
+                        targetFolder.Update();
                         web.AllowUnsafeUpdates = false;
                     }
                     site.AllowUnsafeUpdates = false;
