@@ -294,7 +294,7 @@ namespace SELVILIN.SharePoint2010.DocumentService
                         return;
                     }
                     List<DataGridItem> list = new List<DataGridItem>();
-                    SPListCollection DOC_Liblist = topSite.OpenWeb().Lists;
+                    SPListCollection DOC_Liblist = curWeb.Lists;
 
                     foreach (SPList oList in DOC_Liblist)
                     {
@@ -379,14 +379,10 @@ namespace SELVILIN.SharePoint2010.DocumentService
 
         private void OnMoveAction(object state)
         {
-            string baseUrl = string.Empty;
             string message = string.Empty;
-            OnActionArg arg = state as OnActionArg;
 
             try
             {
-                baseUrl = arg.TargetUrl;
-
                 OnMoveOperation(state);
             }
             catch (Exception ex)
@@ -412,20 +408,16 @@ namespace SELVILIN.SharePoint2010.DocumentService
                 m_srcListId = new System.Guid(Request.QueryString["ListID"]);
                 m_webUrl = txtUrl.Text.Trim();
 
-                string baseUrl = string.Empty;
-
-
                 OnActionArg arg = (OnActionArg)state;
-                baseUrl = arg.TargetUrl;
+                string baseUrl = arg.TargetUrl;
 
                 foreach (int itemId in arg.IDList)
                 {
-                    var name = "";
                     if (m_fileOperationService == null)
                         m_fileOperationService = new FileOperationService();
 
 
-                    name = m_fileOperationService.GetName(m_srcListId, itemId);
+                    var name = m_fileOperationService.GetName(m_srcListId, itemId);
 
                     if (name.StartsWith("File#;"))
                     {
@@ -435,11 +427,10 @@ namespace SELVILIN.SharePoint2010.DocumentService
                     }
                     else
                     {
-                        var baseName = "";
                         List<int> listFolderContent = null;
 
                         this.WriteLog(ActionType.Start, OperationType.Copy, FileType.Folder, name);
-                        baseName = m_fileOperationService.CreateFolder(m_webUrl, arg.TargetUrl, name.Substring(name.IndexOf("#;") + 2));
+                        var baseName = m_fileOperationService.CreateFolder(m_webUrl, arg.TargetUrl, name.Substring(name.IndexOf("#;") + 2));
                         this.WriteLog(ActionType.End, OperationType.Copy, FileType.Folder, name);
 
                         baseUrl = baseName;
@@ -447,8 +438,7 @@ namespace SELVILIN.SharePoint2010.DocumentService
                         listFolderContent = m_fileOperationService.GetFolderContents(m_srcListId, itemId);
 
                         //it's contain child items
-                        List<SPFolderObject> childFolders = new List<SPFolderObject>();
-                        childFolders = m_fileOperationService.GetSubFoldersByFolderName(m_srcListId, itemId);
+                        List<SPFolderObject> childFolders = m_fileOperationService.GetSubFoldersByFolderName(m_srcListId, itemId);
                         OnActionArg childArg = null;
 
                         if (childFolders.Count > 0)
@@ -569,18 +559,15 @@ namespace SELVILIN.SharePoint2010.DocumentService
             m_srcListId = new System.Guid(Request.QueryString["ListID"]);
             m_webUrl = txtUrl.Text.Trim();
 
-            string baseUrl = string.Empty;
-
             OnActionArg arg = (OnActionArg)state;
-            baseUrl = arg.TargetUrl;
+            string baseUrl = arg.TargetUrl;
 
             foreach (int itemId in arg.IDList)
             {
-                var name = "";
                 if (m_fileOperationService == null)
                     m_fileOperationService = new FileOperationService();
 
-                name = m_fileOperationService.GetName(m_srcListId, itemId);
+                var name = m_fileOperationService.GetName(m_srcListId, itemId);
 
                 if (name.StartsWith("File#;"))
                 {
@@ -594,18 +581,16 @@ namespace SELVILIN.SharePoint2010.DocumentService
                 }
                 else
                 {
-                    var baseName = "";
                     List<int> listFolderContent = null;
 
                     this.WriteLog(ActionType.Start, OperationType.Move, FileType.Folder, name);
-                    baseName = m_fileOperationService.CreateFolder(m_webUrl, arg.TargetUrl, name.Substring(name.IndexOf("#;") + 2));
+                    var baseName = m_fileOperationService.CreateFolder(m_webUrl, arg.TargetUrl, name.Substring(name.IndexOf("#;") + 2));
                     this.WriteLog(ActionType.End, OperationType.Move, FileType.Folder, name);
 
                     baseUrl = baseName;
 
                     //it's contain child items
-                    List<SPFolderObject> childFolders = new List<SPFolderObject>();
-                    childFolders = m_fileOperationService.GetSubFoldersByFolderName(m_srcListId, itemId);
+                    List<SPFolderObject> childFolders = m_fileOperationService.GetSubFoldersByFolderName(m_srcListId, itemId);
                     OnActionArg childArg = null;
 
                     if (childFolders.Count > 0)
@@ -761,8 +746,6 @@ namespace SELVILIN.SharePoint2010.DocumentService
                 }
             }
 
-            divLogs.InnerHtml = "";
-
             divLogs.InnerHtml = logs.ToString();
         }
 
@@ -828,20 +811,18 @@ namespace SELVILIN.SharePoint2010.DocumentService
             m_srcListId = new System.Guid(Request.QueryString["ListID"]);
             m_webUrl = txtUrl.Text.Trim();
 
-            string baseUrl = string.Empty;
             SPFile file = null;
 
             SPDocumentLibrary sourceList = (SPDocumentLibrary)web.Lists[m_srcListId];
             OnActionArg arg = (OnActionArg)state;
-            baseUrl = arg.TargetUrl;
+            string baseUrl = arg.TargetUrl;
 
             foreach (int itemId in arg.IDList)
             {
-                var name = "";
                 if (m_fileOperationService == null)
                     m_fileOperationService = new FileOperationService();
 
-                name = m_fileOperationService.GetName(m_srcListId, itemId);
+                var name = m_fileOperationService.GetName(m_srcListId, itemId);
 
                 if (name.StartsWith("File#;"))
                 {
@@ -855,17 +836,15 @@ namespace SELVILIN.SharePoint2010.DocumentService
                 }
                 else
                 {
-                    var baseName = "";
                     List<int> listFolderContent = null;
 
                     this.WriteLog(ActionType.Start, OperationType.Move, FileType.Folder, name);
-                    baseName = m_fileOperationService.CreateFolder(m_webUrl, arg.TargetUrl, name.Substring(name.IndexOf("#;") + 2));
+                    var baseName = m_fileOperationService.CreateFolder(m_webUrl, arg.TargetUrl, name.Substring(name.IndexOf("#;") + 2));
                     this.WriteLog(ActionType.End, OperationType.Move, FileType.Folder, name);
 
                     baseUrl = baseName;
 
-                    List<SPFolderObject> childFolders = new List<SPFolderObject>();
-                    childFolders = m_fileOperationService.GetSubFoldersByFolderName(m_srcListId, itemId);
+                    List<SPFolderObject> childFolders = m_fileOperationService.GetSubFoldersByFolderName(m_srcListId, itemId);
                     OnActionArg childArg = null;
 
                     if (childFolders.Count > 0)
