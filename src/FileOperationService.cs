@@ -31,17 +31,15 @@ namespace SELVILIN.SharePoint2010.DocumentService
                 if (file.Exists)
                 {
                     SortedList sortedList = new SortedList();
-                    ICollection sortedList_Collection = sortedList.Keys;
                     string fileUrl = files.Folder.Url + "/" + file.Name;
                     if (file.Versions.Count != 0)
                     {
                         foreach (SPFileVersion version in file.Versions)
                         {
-                            string ID_Converter = "";
                             // Strips the history folder, list title and file name from the version
                             // URL so only the numeric version ID should remain; int.Parse throws
                             // if anything else is left.
-                            ID_Converter = Regex.Replace(version.Url, "_vti_history/", "");
+                            string ID_Converter = Regex.Replace(version.Url, "_vti_history/", "");
                             ID_Converter = Regex.Replace(ID_Converter, "/" + listTitle, "");
                             ID_Converter = Regex.Replace(ID_Converter, "/" + file.Name, "");
                             // SortedList.Add throws on a duplicate key, so two versions resolving
@@ -50,12 +48,11 @@ namespace SELVILIN.SharePoint2010.DocumentService
                         }
                     }
 
-                    foreach (var versionID in sortedList_Collection)
+                    foreach (var versionID in sortedList.Keys)
                     {
                         foreach (SPFileVersion tmpVersion in file.Versions)
                         {
-                            string ID_Converter = "";
-                            ID_Converter = Regex.Replace(tmpVersion.Url, "_vti_history/", "");
+                            string ID_Converter = Regex.Replace(tmpVersion.Url, "_vti_history/", "");
                             ID_Converter = Regex.Replace(ID_Converter, "/" + listTitle, "");
                             ID_Converter = Regex.Replace(ID_Converter, "/" + file.Name, "");
                             if (ID_Converter == versionID.ToString())
@@ -127,7 +124,6 @@ namespace SELVILIN.SharePoint2010.DocumentService
             // SortedList keys come back ascending, so older versions are copied before newer ones
             // and the target history keeps its order.
             SortedList sortedList = new SortedList();
-            ICollection sortedList_Collection = sortedList.Keys;
             DiffSiteFileOperation diffSiteFileOperation = new DiffSiteFileOperation(targetWeb);
             ExFileInformation file = null;
 
@@ -135,8 +131,7 @@ namespace SELVILIN.SharePoint2010.DocumentService
             {
                 foreach (SPFileVersion version in spFile.Versions)
                 {
-                    string version_ID = "";
-                    version_ID = Regex.Replace(version.Url, "_vti_history/", "");
+                    string version_ID = Regex.Replace(version.Url, "_vti_history/", "");
                     version_ID = Regex.Replace(version_ID, "/" + sourceDocLib, "");
                     version_ID = Regex.Replace(version_ID, "/" + spFile.Name, "");
                     // Only the leading digits count as the version ID; versions whose stripped URL
@@ -155,13 +150,11 @@ namespace SELVILIN.SharePoint2010.DocumentService
                 } 
                 // For each ID in order, scan every version for the matching one, which costs
                 // O(n^2) in the number of versions.
-                foreach (var versionID in sortedList_Collection)
+                foreach (var versionID in sortedList.Keys)
                 {
                     foreach (SPFileVersion tmpVersion in spFile.Versions)
                     {
-                        string ID_Converter = "";
-
-                        ID_Converter = Regex.Replace(tmpVersion.Url, "_vti_history/", "");
+                        string ID_Converter = Regex.Replace(tmpVersion.Url, "_vti_history/", "");
                         ID_Converter = Regex.Replace(ID_Converter, "/" + sourceDocLib, "");
                         ID_Converter = Regex.Replace(ID_Converter, "/" + spFile.Name, "");
 
@@ -229,14 +222,13 @@ namespace SELVILIN.SharePoint2010.DocumentService
             {
                 SPWeb sourceWeb = SPContext.Current.Web;
                 SPList list = sourceWeb.Lists[listID];
-                SPFile spFile = sourceWeb.Lists[listID].GetItemById(itemID).File;
+                SPFile spFile = list.GetItemById(itemID).File;
                 if (spFile != null)
                 {
                     if (isMove)
                     {
-                        Boolean isEnableVersioning = false;  
-                        isEnableVersioning = list.EnableVersioning;
-                        this.MoveWithVersion(sourceWeb.Lists[listID].Title, spFile, targetWeb, targetUrl, isEnableVersioning, keepDocumentID);
+                        Boolean isEnableVersioning = list.EnableVersioning;
+                        this.MoveWithVersion(list.Title, spFile, targetWeb, targetUrl, isEnableVersioning, keepDocumentID);
                     }
                     else
                     {
@@ -300,8 +292,7 @@ namespace SELVILIN.SharePoint2010.DocumentService
         /// </summary>
         public List<int> GetFolderContents(Guid listID, int itemID)
         {
-            List<int> Items = null;
-            Items = new List<int>();
+            List<int> Items = new List<int>();
             try
             {
                 SPFileCollection files = SPContext.Current.Web.Lists[listID].GetItemById(itemID).Folder.Files;
