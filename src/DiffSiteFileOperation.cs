@@ -23,10 +23,6 @@ namespace SELVILIN.SharePoint2010.DocumentService
         }
         public void CopyFile(ExFileInformation exFileInfo)
         {
-            FileCreationInformation newFile = new FileCreationInformation();
-            newFile.Overwrite = true;
-            newFile.Url = exFileInfo.ServerRelativePath + "/" + exFileInfo.Name;
-            newFile.Content = exFileInfo.Content;
             using (SPSite site = new SPSite(webUrl))
             {
 
@@ -61,7 +57,7 @@ namespace SELVILIN.SharePoint2010.DocumentService
                     // In a library that forces checkout, an existing file is checked out to the
                     // current user before being overwritten, discarding any pending checkout held
                     // by anyone.
-                    if (((SPDocumentLibrary)targetFolder.DocumentLibrary).ForceCheckout)
+                    if (targetFolder.DocumentLibrary.ForceCheckout)
                     {
 
                         uploadFile = web.GetFile(exFileInfo.ServerRelativePath + "/" + exFileInfo.Name);
@@ -85,12 +81,12 @@ namespace SELVILIN.SharePoint2010.DocumentService
                             Props["_dlc_DocId"] = exFileInfo.SELVILINDocumentID;
                             Props["_dlc_DocIdPersistId"] = "True";
                             // The last argument overwrites any file already at this URL.
-                            uploadFile = targetFolder.Files.Add(exFileInfo.ServerRelativePath + "/" + exFileInfo.Name, newFile.Content, Props, true);
+                            uploadFile = targetFolder.Files.Add(exFileInfo.ServerRelativePath + "/" + exFileInfo.Name, exFileInfo.Content, Props, true);
                         }
                         else
                         {
 
-                            uploadFile = targetFolder.Files.Add(exFileInfo.ServerRelativePath + "/" + exFileInfo.Name, newFile.Content,Props, true);
+                            uploadFile = targetFolder.Files.Add(exFileInfo.ServerRelativePath + "/" + exFileInfo.Name, exFileInfo.Content,Props, true);
                         }
 
                     }
@@ -101,11 +97,11 @@ namespace SELVILIN.SharePoint2010.DocumentService
                         {
                             Props["_dlc_DocId"] = exFileInfo.SELVILINDocumentID;
                             Props["_dlc_DocIdPersistId"] = "True";
-                            uploadFile = targetFolder.Files.Add(exFileInfo.ServerRelativePath + "/" + exFileInfo.Name, newFile.Content, Props, true);
+                            uploadFile = targetFolder.Files.Add(exFileInfo.ServerRelativePath + "/" + exFileInfo.Name, exFileInfo.Content, Props, true);
                         }
                         else
                         {
-                            uploadFile = targetFolder.Files.Add(exFileInfo.ServerRelativePath + "/" + exFileInfo.Name, newFile.Content, Props, true);
+                            uploadFile = targetFolder.Files.Add(exFileInfo.ServerRelativePath + "/" + exFileInfo.Name, exFileInfo.Content, Props, true);
                         }
                     }
                     // A file left checked out after the add is checked in as a major or minor

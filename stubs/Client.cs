@@ -218,11 +218,4 @@ namespace Microsoft.SharePoint.Client
         public string Title { get; set; }
         public Guid Id { get; set; }
     }
-
-    public class FileCreationInformation
-    {
-        public bool Overwrite { get; set; }
-        public string Url { get; set; }
-        public byte[] Content { get; set; }
-    }
 }
