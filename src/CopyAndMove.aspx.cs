@@ -775,15 +775,13 @@ namespace SELVILIN.SharePoint2010.DocumentService
         {
             // The context's site belongs to the request and is not disposed here.
             SPSite srcSite = SPContext.Current.Web.Site;
+            using (SPSite destSite = new SPSite(txtUrl.Text.Trim()))
             {
-                using (SPSite destSite = new SPSite(txtUrl.Text.Trim()))
-                {
-                    if (srcSite.Url == destSite.Url)
-                        return true;
+                if (srcSite.Url == destSite.Url)
+                    return true;
 
-                    else
-                        return false;
-                }
+                else
+                    return false;
             }
         }
 

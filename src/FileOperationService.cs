@@ -312,27 +312,25 @@ namespace SELVILIN.SharePoint2010.DocumentService
         {
             // The context's site belongs to the request and is not disposed here.
             SPSite site = SPContext.Current.Site;
+            try
             {
-                try
+                SPWeb web = site.OpenWeb();
+                web.AllowUnsafeUpdates = true;
+                SPListItem item = web.Lists[listID].GetItemById(itemID);
+                // A folder item has no File, so its parent is taken from its Folder.
+                SPFolder folder = item.File != null ? item.File.ParentFolder : item.Folder.ParentFolder;
+                if (item != null) item.Delete();
+                // Deletes the parent folder only once it is empty and is not the library root,
+                // where the root's parent has no document library.
+                if (folder.Files.Count == 0 && folder.SubFolders.Count == 0 && folder.ParentFolder.DocumentLibrary != null)
                 {
-                    SPWeb web = site.OpenWeb();
-                    web.AllowUnsafeUpdates = true;
-                    SPListItem item = web.Lists[listID].GetItemById(itemID);
-                    // A folder item has no File, so its parent is taken from its Folder.
-                    SPFolder folder = item.File != null ? item.File.ParentFolder : item.Folder.ParentFolder;
-                    if (item != null) item.Delete();
-                    // Deletes the parent folder only once it is empty and is not the library root,
-                    // where the root's parent has no document library.
-                    if (folder.Files.Count == 0 && folder.SubFolders.Count == 0 && folder.ParentFolder.DocumentLibrary != null)
-                    {
-                        folder.Delete();
-                    }
-                    SPContext.Current.Web.AllowUnsafeUpdates = false;
+                    folder.Delete();
                 }
-                catch
-                {
-                    throw new Exception("Delete item error");
-                }
+                SPContext.Current.Web.AllowUnsafeUpdates = false;
+            }
+            catch
+            {
+                throw new Exception("Delete item error");
             }
         }
 
